@@ -1,0 +1,16 @@
+namespace Torrilia.Core.Models;
+
+public class Usuario
+{
+    public long Id { get; set; }
+    public string Nombre { get; set; } = "";
+    /// <summary>
+    /// The trailing underscore avoids a clash with the class name; this holds the login name.
+    /// </summary>
+    public string Usuario_ { get; set; } = "";
+    public string HashContrasena { get; set; } = "";
+    public Rol Rol { get; set; }
+    public bool Activo { get; set; } = true;
+    public bool Bienvenida { get; set; }
+    public DateTime CreadoEn { get; set; } = DateTime.Now;
+}
