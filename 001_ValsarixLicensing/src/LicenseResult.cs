@@ -4,6 +4,4 @@ namespace Valsarix.Licensing;
 /// FirmaInvalida doubles as "unreadable format", so callers cannot tell a bad paste from a forged
 /// code.
 /// </summary>
-public enum LicenseState { Valida, Trial, Expirada, MaquinaNoCoincide, FirmaInvalida, Ausente }
-
 public sealed record LicenseResult(LicenseState State, LicenseInfo? Info, string? Mensaje);

@@ -19,6 +19,6 @@ public class AppSesion
         Turno = ctx.Turnos.AbiertoDe(usuario.Id);
     }
 
-    public bool EsAdmin => Usuario.Rol == Rol.Admin;
+    public bool EsAdmin => Usuario.Rol == Rol.Administrador;
     public bool TurnoAbierto => Turno != null;
 }

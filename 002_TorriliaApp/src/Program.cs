@@ -36,10 +36,10 @@ internal static class Program
         // Activación por licencia: si hay licencia válida o trial vigente continúa;
         // si no, muestra activación. Si el trial venció sin activar, la app queda bloqueada.
         var lic = Licencia.Crear(Path.GetDirectoryName(RutaBaseDatos)!);
-        // Only Valid and Trial continue; any other state requires the activation dialog.
-        if (lic.Validar().State is not (Valsarix.Licensing.LicenseState.Valid or Valsarix.Licensing.LicenseState.Trial))
+        // Only Valida and Trial continue; any other state requires the activation dialog.
+        if (lic.Validar().State is not (Valsarix.Licensing.LicenseState.Valida or Valsarix.Licensing.LicenseState.Trial))
         {
-            using var act = new ActivacionForm(lic, obligatoria: true);
+            using var act = new ActivacionForm(lic, bloqueante: true);
             if (act.ShowDialog() != DialogResult.OK) return;   // no activó y no quedó trial → sale
         }
 

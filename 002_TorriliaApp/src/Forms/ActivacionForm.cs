@@ -34,8 +34,8 @@ public class ActivacionForm : Form
         var r = _lic.Validar();
         _lblEstado.Text = "Estado: " + r.Mensaje;
         _lblEstado.AutoSize = false; _lblEstado.Size = new Size(508, 24); _lblEstado.Location = new Point(16, y);
-        // Both Active and Trial count as usable and show green. Every other state shows red.
-        _lblEstado.ForeColor = r.State is LicenseState.Active or LicenseState.Trial ? Color.FromArgb(46, 130, 70) : Color.FromArgb(180, 60, 40);
+        // Both Valida and Trial count as usable and show green. Every other state shows red.
+        _lblEstado.ForeColor = r.State is LicenseState.Valida or LicenseState.Trial ? Color.FromArgb(46, 130, 70) : Color.FromArgb(180, 60, 40);
         Add(_lblEstado); y += 34;
 
         Add(Titulo("1. El código de tu computadora:", y)); y += 26;
@@ -113,9 +113,9 @@ public class ActivacionForm : Form
         // Input that is empty or only whitespace never reaches the licence service.
         if (codigo.Length == 0) { Msg("Pega tu código de activación.", false); return; }
         var r = _lic.Activar(codigo);
-        // Only Active closes the form. A result of Trial or any other state stays open and shows
+        // Only Valida closes the form. A result of Trial or any other state stays open and shows
         // the service's message.
-        if (r.State == LicenseState.Active)
+        if (r.State == LicenseState.Valida)
         {
             Torrilia.App.Forms.Msg.Info(this, r.Mensaje, "Licencia activada");
             DialogResult = DialogResult.OK;

@@ -1,7 +1,5 @@
 namespace Torrilia.Core.Models;
 
-public enum TipoConvenio { Horas = 1, Porcentaje = 2, Monto = 3, TarifaPlana = 4 }
-
 public class Convenio
 {
     public long Id { get; set; }
