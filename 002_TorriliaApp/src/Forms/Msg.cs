@@ -220,3 +220,50 @@ internal class TextoForm : Form
         Tema.Pintar(this);
     }
 }
+
+/// <summary>Aviso con icono: "Aceptar", o "Sí" (OK) y "No" (Cancel) cuando se pide confirmar.</summary>
+internal class AvisoForm : Form
+{
+    public AvisoForm(string titulo, string mensaje, Icon icono, bool cancelar)
+    {
+        Text = titulo;
+        Icon = AppInfo.Icono;
+        FormBorderStyle = FormBorderStyle.FixedSingle;
+        StartPosition = FormStartPosition.CenterParent;
+        MaximizeBox = MinimizeBox = false;
+        ShowInTaskbar = false;
+        AutoSize = true;
+        AutoSizeMode = AutoSizeMode.GrowAndShrink;
+        Font = new Font("Segoe UI", 13F);
+
+        var tabla = new TableLayoutPanel
+        {
+            Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, AutoSize = true,
+            Padding = new Padding(22, 20, 22, 14)
+        };
+        tabla.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        tabla.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        tabla.Controls.Add(new PictureBox { Image = icono.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom,
+            Size = new Size(40, 40), Margin = new Padding(0, 2, 18, 0), Tag = "raw" }, 0, 0);
+        tabla.Controls.Add(new Label { Text = mensaje, AutoSize = true, MaximumSize = new Size(440, 0),
+            Margin = new Padding(0, 2, 0, 0) }, 1, 0);
+
+        var ok = new Button { Text = cancelar ? "Sí" : "Aceptar", Tag = "accent", MinimumSize = new Size(120, 46), AutoSize = true,
+            Font = new Font("Segoe UI", 12F, FontStyle.Bold), FlatStyle = FlatStyle.Flat, DialogResult = DialogResult.OK, Margin = new Padding(0) };
+        ok.FlatAppearance.BorderSize = 0;
+        var fila = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill,
+            Margin = new Padding(0, 18, 0, 0), WrapContents = false };
+        fila.Controls.Add(ok);
+        AcceptButton = ok; CancelButton = ok;
+        if (cancelar)
+        {
+            var no = new Button { Text = "No", MinimumSize = new Size(120, 46), AutoSize = true, Font = new Font("Segoe UI", 12F),
+                DialogResult = DialogResult.Cancel, Margin = new Padding(0, 0, 10, 0) };
+            fila.Controls.Add(no);
+            CancelButton = no;
+        }
+        tabla.Controls.Add(fila, 1, 1);
+        Controls.Add(tabla);
+        Tema.Pintar(this);
+    }
+}
