@@ -74,7 +74,16 @@ public class MainForm : Form
         if (_sesion.EsAdmin)
         {
             barra.Controls.Add(Boton("Reportes", () => { using var f = new ReportesForm(_ctx); f.ShowDialog(this); }));
-            barra.Controls.Add(Boton("Configuración", () => { using var f = new SetupWizard(_ctx); f.ShowDialog(this); }));
+            barra.Controls.Add(Boton("Usuarios", () => { using var f = new UsuariosForm(_ctx); f.ShowDialog(this); }));
+            barra.Controls.Add(Boton("Configuración", () =>
+            {
+                using var f = new SetupWizard(_ctx);
+                f.ShowDialog(this);
+                // Tras restaurar un respaldo, el turno abierto es el que diga la base restaurada.
+                _sesion.Turno = _ctx.Turnos.AbiertoDe(_sesion.Usuario.Id);
+                _lblEstado.Text = "";
+                Repintar();
+            }));
         }
         barra.Controls.Add(Boton("Cerrar sesión", () => { CerrarSesionSolicitado = true; Close(); }));
 
@@ -94,7 +103,7 @@ public class MainForm : Form
 
     private Button Boton(string texto, Action accion)
     {
-        var b = new Button { Text = texto, Size = new Size(170, 46), Margin = new Padding(12, 0, 0, 0) };
+        var b = new Button { Text = texto, Size = new Size(150, 46), Margin = new Padding(10, 0, 0, 0) };
         b.Click += (_, _) => { accion(); Refrescar(); };
         return b;
     }

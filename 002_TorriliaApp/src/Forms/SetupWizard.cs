@@ -26,7 +26,7 @@ public class SetupWizard : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         StartPosition = FormStartPosition.CenterScreen;
         MaximizeBox = false; MinimizeBox = false;
-        ClientSize = new Size(560, 650);
+        ClientSize = new Size(560, 730);
         Font = new Font("Segoe UI", 10.5F);
 
         // y es el borde superior en curso, como en ActivacionForm.
@@ -69,6 +69,13 @@ public class SetupWizard : Form
         var quitar = new Button { Text = "Quitar color", Location = new Point(408, y), Size = new Size(112, 34) };
         quitar.Click += (_, _) => { _acento = null; MostrarAcento(); };
         Controls.AddRange(new Control[] { _btnAcento, quitar }); y += 50;
+
+        Seccion("Datos", ref y);
+        var respaldar = new Button { Text = "Respaldar…", Location = new Point(220, y), Size = new Size(145, 34) };
+        respaldar.Click += (_, _) => Respaldar();
+        var restaurar = new Button { Text = "Restaurar…", Location = new Point(375, y), Size = new Size(145, 34) };
+        restaurar.Click += (_, _) => Restaurar();
+        Controls.AddRange(new Control[] { respaldar, restaurar }); y += 54;
 
         var guardar = new Button { Text = "Guardar", Tag = "accent", Location = new Point(220, y), Size = new Size(160, 44),
             Font = new Font("Segoe UI", 12F, FontStyle.Bold) };
@@ -120,6 +127,33 @@ public class SetupWizard : Form
         var c = _acento ?? Tema.Preview((string)_tema.SelectedItem).Accent;
         _btnAcento.BackColor = c;
         _btnAcento.ForeColor = Tema.Contraste(c);
+    }
+
+    private void Respaldar()
+    {
+        using var dlg = new SaveFileDialog { Title = "Guardar respaldo", FileName = _ctx.Respaldos.NombreSugerido(),
+            Filter = "Respaldo de Torrilia (*.db)|*.db|Todos|*.*" };
+        if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        try
+        {
+            _ctx.Respaldos.Respaldar(dlg.FileName);
+            Msg.Info(this, "Respaldo guardado en:\n" + dlg.FileName);
+        }
+        catch (Exception ex) { Msg.Aviso(this, "No se pudo hacer el respaldo:\n" + ex.Message); }
+    }
+
+    private void Restaurar()
+    {
+        using var dlg = new OpenFileDialog { Title = "Elegir respaldo", Filter = "Respaldo de Torrilia (*.db)|*.db|Todos|*.*" };
+        if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        if (!Msg.Confirmar(this, "Todos los datos actuales se reemplazarán por los del respaldo:\n" + dlg.FileName + "\n\n¿Continuar?")) return;
+        try { _ctx.Respaldos.Restaurar(dlg.FileName); }
+        catch (Exception ex) { Msg.Aviso(this, ex.Message); return; }
+        // Lo que muestra esta pantalla es de antes del respaldo: se cierra sin guardarlo.
+        Tema.Cargar(_ctx.Config);
+        Msg.Info(this, "Datos restaurados.");
+        DialogResult = DialogResult.Cancel;
+        Close();
     }
 
     private void Guardar()
