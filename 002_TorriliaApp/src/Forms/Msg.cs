@@ -115,12 +115,13 @@ internal class EnteroForm : Form
     }
 }
 
-/// <summary>Mensaje con varias opciones (los botones quedan apilados y resaltado en el primero).</summary>
-internal class OpcionesForm : Form
+/// <summary>Base de los mensajes con icono: la ventana y la tabla con el icono y el texto; cada uno pone sus botones.</summary>
+internal abstract class MensajeForm : Form
 {
-    public int Elegido { get; private set; } = -1;
+    /// <summary>Columna 0: el icono; columna 1: el texto (fila 0) y los botones (fila 1).</summary>
+    protected readonly TableLayoutPanel Tabla;
 
-    public OpcionesForm(string titulo, string mensaje, string[] botones)
+    protected MensajeForm(string titulo, string mensaje, Image icono)
     {
         Text = titulo;
         Icon = AppInfo.Icono;
@@ -144,12 +145,24 @@ internal class OpcionesForm : Form
 
         // The raw tag on the icon is kept alongside the accent and btn tags the buttons get before
         // Tema.Pintar runs over the form.
-        var icono = new PictureBox { Image = SystemIcons.Warning.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom,
+        var pic = new PictureBox { Image = icono, SizeMode = PictureBoxSizeMode.Zoom,
             Size = new Size(40, 40), Margin = new Padding(0, 2, 18, 0), Tag = "raw" };
-        tabla.Controls.Add(icono, 0, 0);
+        tabla.Controls.Add(pic, 0, 0);
         tabla.Controls.Add(new Label { Text = mensaje, AutoSize = true, MaximumSize = new Size(440, 0),
             Margin = new Padding(0, 2, 0, 0) }, 1, 0);
+        Controls.Add(tabla);
+        Tabla = tabla;
+    }
+}
 
+/// <summary>Mensaje con varias opciones (los botones quedan apilados y resaltado en el primero).</summary>
+internal class OpcionesForm : MensajeForm
+{
+    public int Elegido { get; private set; } = -1;
+
+    public OpcionesForm(string titulo, string mensaje, string[] botones)
+        : base(titulo, mensaje, SystemIcons.Warning.ToBitmap())
+    {
         var fila = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown,
             Dock = DockStyle.Fill, Margin = new Padding(0, 18, 0, 0), WrapContents = false };
         for (int i = 0; i < botones.Length; i++)
@@ -168,8 +181,7 @@ internal class OpcionesForm : Form
             if (i == 0) AcceptButton = b;
         }
         // The buttons go in column 1 under the message, leaving column 0 to the icon alone.
-        tabla.Controls.Add(fila, 1, 1);
-        Controls.Add(tabla);
+        Tabla.Controls.Add(fila, 1, 1);
         Tema.Pintar(this);
     }
 }
@@ -222,32 +234,11 @@ internal class TextoForm : Form
 }
 
 /// <summary>Aviso con icono: "Aceptar", o "Sí" (OK) y "No" (Cancel) cuando se pide confirmar.</summary>
-internal class AvisoForm : Form
+internal class AvisoForm : MensajeForm
 {
     public AvisoForm(string titulo, string mensaje, Icon icono, bool cancelar)
+        : base(titulo, mensaje, icono.ToBitmap())
     {
-        Text = titulo;
-        Icon = AppInfo.Icono;
-        FormBorderStyle = FormBorderStyle.FixedSingle;
-        StartPosition = FormStartPosition.CenterParent;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        Font = new Font("Segoe UI", 13F);
-
-        var tabla = new TableLayoutPanel
-        {
-            Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, AutoSize = true,
-            Padding = new Padding(22, 20, 22, 14)
-        };
-        tabla.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        tabla.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        tabla.Controls.Add(new PictureBox { Image = icono.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom,
-            Size = new Size(40, 40), Margin = new Padding(0, 2, 18, 0), Tag = "raw" }, 0, 0);
-        tabla.Controls.Add(new Label { Text = mensaje, AutoSize = true, MaximumSize = new Size(440, 0),
-            Margin = new Padding(0, 2, 0, 0) }, 1, 0);
-
         var ok = new Button { Text = cancelar ? "Sí" : "Aceptar", Tag = "accent", MinimumSize = new Size(120, 46), AutoSize = true,
             Font = new Font("Segoe UI", 12F, FontStyle.Bold), FlatStyle = FlatStyle.Flat, DialogResult = DialogResult.OK, Margin = new Padding(0) };
         ok.FlatAppearance.BorderSize = 0;
@@ -262,8 +253,7 @@ internal class AvisoForm : Form
             fila.Controls.Add(no);
             CancelButton = no;
         }
-        tabla.Controls.Add(fila, 1, 1);
-        Controls.Add(tabla);
+        Tabla.Controls.Add(fila, 1, 1);
         Tema.Pintar(this);
     }
 }

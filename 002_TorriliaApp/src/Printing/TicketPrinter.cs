@@ -43,8 +43,7 @@ public class TicketPrinter
         var modulos = codigo is null || qr ? 0 : CodigoRenderer.ModulosCode128(codigo);
         var (anchoCodigo, altoCodigo) = qr ? (Math.Min(w, 80f), Math.Min(w, 80f)) : (modulos * Math.Min(2f, w / (modulos + 20)), 36f);
 
-        using var fNegocio = new Font("Segoe UI", 10F, FontStyle.Bold);
-        using var fTitulo = new Font("Segoe UI", 10F, FontStyle.Bold);
+        using var fNegrita = new Font("Segoe UI", 10F, FontStyle.Bold);   // encabezado y título
         using var fTexto = new Font("Segoe UI", 8F);
         using var fCodigo = new Font("Consolas", 9F);
         using var fLeyenda = new Font("Segoe UI", 6.5F);
@@ -75,9 +74,9 @@ public class TicketPrinter
             }
 
             if (logo is not null) Imagen(logo, Math.Min(w, 86f), Math.Min(w, 86f) * logo.Height / logo.Width);
-            foreach (var l in encabezado) Texto(l, fNegocio);
+            foreach (var l in encabezado) Texto(l, fNegrita);
             y += 6;
-            Texto(titulo, fTitulo);
+            Texto(titulo, fNegrita);
             y += 6;
             foreach (var (etiqueta, valor) in filas)
             {
