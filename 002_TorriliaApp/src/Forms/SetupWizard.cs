@@ -117,14 +117,17 @@ public class SetupWizard : Form
 
     private void ElegirAcento()
     {
-        using var dlg = new ColorDialog { FullOpen = true, Color = _acento ?? Tema.Preview((string)_tema.SelectedItem).Accent };
+        using var dlg = new ColorDialog { FullOpen = true, Color = AcentoMostrado };
         if (dlg.ShowDialog(this) == DialogResult.OK) { _acento = dlg.Color; MostrarAcento(); }
     }
+
+    /// <summary>El color elegido o, sin él, el acento del tema seleccionado.</summary>
+    private Color AcentoMostrado => _acento ?? Tema.Preview((string)_tema.SelectedItem).Accent;
 
     // El botón muestra el color elegido (o el del tema) y se pinta a mano: va marcado "raw".
     private void MostrarAcento()
     {
-        var c = _acento ?? Tema.Preview((string)_tema.SelectedItem).Accent;
+        var c = AcentoMostrado;
         _btnAcento.BackColor = c;
         _btnAcento.ForeColor = Tema.Contraste(c);
     }
