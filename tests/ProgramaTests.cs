@@ -1,5 +1,8 @@
 using System.Drawing;
+using System.Globalization;
+using System.Windows.Forms;
 using Torrilia.App;
+using Torrilia.App.Forms;
 using Torrilia.App.Printing;
 
 namespace Torrilia.Tests;
@@ -33,5 +36,21 @@ public class ProgramaTests : BaseTemporal
         Assert.Equal((Color.FromArgb(0, 0, 255), Color.White), (Tema.Actual.Accent, Tema.Actual.AccentText));
         Tema.AplicarTema("Oscura");
         Assert.Equal(("Oscura", ""), (Ctx.Config.Get("apariencia.tema"), Ctx.Config.Get("apariencia.acento")));
+    }
+
+    [Fact]
+    public void MontoConPuntoDondeLaComaEsDecimal()
+    {
+        var antes = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+        try
+        {
+            using var dlg = new MontoDialog("Abrir turno", "Efectivo inicial en caja");
+            dlg.Show();
+            dlg.Controls.OfType<TextBox>().Single().Text = "5.50";
+            ((Button)dlg.AcceptButton).PerformClick();
+            Assert.Equal((DialogResult.OK, 5.5m), (dlg.DialogResult, dlg.Valor));
+        }
+        finally { CultureInfo.CurrentCulture = antes; }
     }
 }

@@ -79,11 +79,13 @@ public class MontoDialog : Form
 
     private void Aceptar()
     {
-        // The current culture is tried first and the invariant culture second, so a decimal point
-        // is accepted even where the comma is the separator; NumberStyles.Any also accepts
-        // currency symbols and thousands separators.
-        if (!decimal.TryParse(_txt.Text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out var v) &&
-            !decimal.TryParse(_txt.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out v))
+        // The current culture is tried first without thousands separators and the invariant culture
+        // second, so a decimal point is read as such even where the comma is the separator (and the
+        // point groups thousands); the last try, with NumberStyles.Any, still accepts currency
+        // symbols and thousands separators of the current culture.
+        if (!decimal.TryParse(_txt.Text.Trim(), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var v) &&
+            !decimal.TryParse(_txt.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out v) &&
+            !decimal.TryParse(_txt.Text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out v))
         {
             Msg.Aviso(this, "Escribe una cantidad válida.", "Torrilia");
             _txt.Focus();
