@@ -155,7 +155,14 @@ public class ReportesForm : Form
         var moneda = _ctx.Config.Get("moneda", "MXN")!;
 
         // Cards are rebuilt from scratch on every run, so optional cards from an earlier range
-        // don't linger when their counts drop to zero.
+        // don't linger when their counts drop to zero. The old cards are disposed with their
+        // labels' fonts, since Clear alone only detaches them and leaves their handles alive.
+        foreach (var c in _resumen.Controls.Cast<Control>().ToList())
+        {
+            var fuentes = c.Controls.Cast<Control>().Select(l => l.Font).ToList();
+            c.Dispose();
+            fuentes.ForEach(f => f.Dispose());
+        }
         _resumen.Controls.Clear();
         _resumen.Controls.Add(Stat("INGRESO TOTAL", $"${r.TotalGeneral:N2}", true));
         _resumen.Controls.Add(Stat("Boletos", $"{r.BoletosCobrados}\n${r.TotalBoletos:N2}"));
