@@ -38,6 +38,8 @@ public class BackupService
         {
             DataSource = destino,
             Mode = SqliteOpenMode.ReadWriteCreate,
+            // Sin pool, cerrar la conexión cierra de verdad el archivo del respaldo.
+            Pooling = false,
         };
         using var copia = new SqliteConnection(builder.ToString());
         copia.Open();
