@@ -58,8 +58,8 @@ public class NerdImporter
 
                 var folio = ResolverFolio(folioOrig, entrada, usados, seqPorDia);
                 using var cmd = con.CreateCommand();
-                // INSERT OR IGNORE skips a row that clashes with an existing constraint, yet the
-                // counters below still count it as imported.
+                // INSERT OR IGNORE skips a row that clashes with an existing constraint; such a row
+                // changes nothing and is counted as omitted, not as imported.
                 cmd.CommandText = @"INSERT OR IGNORE INTO movimientos
                     (folio, entrada, salida, monto, reimpresiones, extraviado)
                     VALUES ($folio, $entrada, $salida, $monto, 0, 0);";
@@ -69,8 +69,8 @@ public class NerdImporter
                 // entrada; without an amount the vehicle stays inside.
                 cmd.Parameters.AddWithValue("$salida", monto is null ? DBNull.Value : entrada.ToString("s"));
                 cmd.Parameters.AddWithValue("$monto", monto is null ? DBNull.Value : monto.Value);
-                cmd.ExecuteNonQuery();
-                if (monto is null) entradas++;
+                if (cmd.ExecuteNonQuery() == 0) omitidas++;
+                else if (monto is null) entradas++;
                 else cobradas++;
             }
         }
