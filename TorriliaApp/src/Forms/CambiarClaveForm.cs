@@ -27,8 +27,8 @@ public class CambiarClaveForm : Form
         var aviso = new Label
         {
             Text = obligatorio
-                ? $"Por seguridad, cambia la contraseña de fábrica de «{usuario.Usuario_}» antes de empezar."
-                : $"Nueva contraseña para {usuario.Nombre} («{usuario.Usuario_}»).",
+                ? $"Por seguridad, cambia la contraseña de fábrica de «{usuario.Login}» antes de empezar."
+                : $"Nueva contraseña para {usuario.Nombre} («{usuario.Login}»).",
             AutoSize = false, Location = new Point(24, 16), Size = new Size(392, 52),
         };
         var lblNueva = new Label { Text = "Nueva contraseña:", AutoSize = true, Location = new Point(24, 76) };

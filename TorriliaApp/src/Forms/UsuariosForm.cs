@@ -56,7 +56,7 @@ public class UsuariosForm : Form
         _lista.Items.Clear();
         foreach (var u in _ctx.Usuarios.Listar())
         {
-            var it = new ListViewItem(new[] { u.Nombre, u.Usuario_, u.Rol == Rol.Administrador ? "Administrador" : "Operador", u.Activo ? "Sí" : "No" }) { Tag = u };
+            var it = new ListViewItem(new[] { u.Nombre, u.Login, u.Rol == Rol.Administrador ? "Administrador" : "Operador", u.Activo ? "Sí" : "No" }) { Tag = u };
             _lista.Items.Add(it);
             if (u.Id == seleccionar) it.Selected = true;
         }
@@ -117,7 +117,7 @@ public class UsuariosForm : Form
     private void Eliminar()
     {
         if (Elegido() is not { } u || DejaSinAdmin(this, u, "eliminar")) return;
-        if (!Msg.Confirmar(this, $"¿Eliminar a {u.Nombre} («{u.Usuario_}»)?")) return;
+        if (!Msg.Confirmar(this, $"¿Eliminar a {u.Nombre} («{u.Login}»)?")) return;
         try { _ctx.Usuarios.Eliminar(u.Id); }
         catch (InvalidOperationException ex) { Msg.Aviso(this, ex.Message); }
         Cargar();
@@ -150,7 +150,7 @@ internal class UsuarioDialog : Form
         Font = new Font("Segoe UI", 11F);
 
         _nombre.Text = usuario?.Nombre ?? "";
-        _login.Text = usuario?.Usuario_ ?? "";
+        _login.Text = usuario?.Login ?? "";
         _rol.Items.AddRange(new object[] { "Operador", "Administrador" });
         _rol.SelectedIndex = usuario?.Rol == Rol.Administrador ? 1 : 0;
 

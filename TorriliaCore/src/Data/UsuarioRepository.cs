@@ -177,7 +177,7 @@ public class UsuarioRepository
     {
         Id = rd.GetInt64(0),
         Nombre = rd.GetString(1),
-        Usuario_ = rd.GetString(2),
+        Login = rd.GetString(2),
         HashContrasena = rd.GetString(3),
         Rol = (Rol)rd.GetInt32(4),
         Activo = rd.GetInt32(5) == 1,

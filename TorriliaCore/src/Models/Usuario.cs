@@ -5,9 +5,9 @@ public class Usuario
     public long Id { get; set; }
     public string Nombre { get; set; } = "";
     /// <summary>
-    /// The trailing underscore avoids a clash with the class name; this holds the login name.
+    /// The login name (column usuario).
     /// </summary>
-    public string Usuario_ { get; set; } = "";
+    public string Login { get; set; } = "";
     public string HashContrasena { get; set; } = "";
     public Rol Rol { get; set; }
     public bool Activo { get; set; } = true;
