@@ -113,11 +113,11 @@ public static class EtiquetasPrinter
                 using (var barras = CodigoRenderer.Barras(codigo, 2, 70))
                 {
                     // Se deja un poco de alto libre para las letras de abajo.
-                    float escala = ancho - 26;
-                    float escalonAlto = 46;
+                    float anchoCodigo = ancho - 26;
+                    float altoCodigo = 46;
                     // Centers the barcode in its cell: with a cell 250 wide the image is 224 wide
                     // and starts 13 in.
-                    float cx = x + (ancho - escala) / 2f;
+                    float cx = x + (ancho - anchoCodigo) / 2f;
                     float cy = y + 28;
                     // Sin interpolar: el código debe quedar negro parejo, no difuminado.
                     InterpolationMode im = g.InterpolationMode;
@@ -126,7 +126,7 @@ public static class EtiquetasPrinter
                     g.InterpolationMode = InterpolationMode.NearestNeighbor;
                     g.PixelOffsetMode = PixelOffsetMode.Half;
                     g.SmoothingMode = SmoothingMode.None;
-                    g.DrawImage(barras, cx, cy, escala, escalonAlto);
+                    g.DrawImage(barras, cx, cy, anchoCodigo, altoCodigo);
                     g.InterpolationMode = im;
                     g.PixelOffsetMode = po;
                     g.SmoothingMode = sm;
