@@ -239,7 +239,7 @@ CREATE INDEX IF NOT EXISTS ix_invmov_prod ON inventario_mov(producto_id);
     ///  - convenios: movimientos.convenio_id/monto_convenio/convenio_pago_id y convenios.tipo/valor.
     ///  - cierre sin cobro: movimientos.motivo_cierre/cerrado_por.
     /// </summary>
-    private static void Migrar(Microsoft.Data.Sqlite.SqliteConnection conn)
+    private static void Migrar(SqliteConnection conn)
     {
         // The order of these calls does not matter, since each one checks its own column. New
         // columns must be added here as well as in Esquema, or older files will never get them.
@@ -271,7 +271,7 @@ CREATE INDEX IF NOT EXISTS ix_invmov_prod ON inventario_mov(producto_id);
         }
     }
 
-    private static void AsegurarColumna(Microsoft.Data.Sqlite.SqliteConnection conn, string tabla, string columna, string tipo)
+    private static void AsegurarColumna(SqliteConnection conn, string tabla, string columna, string tipo)
     {
         using (var chk = conn.CreateCommand())
         {
@@ -293,7 +293,7 @@ CREATE INDEX IF NOT EXISTS ix_invmov_prod ON inventario_mov(producto_id);
     /// configurado el cliente (la impresora se elige hasta tenerla prendida). El nombre
     /// COMERCIAL es configurable (negocio_linea1..3).
     /// </summary>
-    private static void SembrarConfig(Microsoft.Data.Sqlite.SqliteConnection conn)
+    private static void SembrarConfig(SqliteConnection conn)
     {
         // Every key is inserted with OR IGNORE, so re-running only fills keys that are missing. A
         // key added to this list later reaches existing installations with its default, and
@@ -322,7 +322,7 @@ CREATE INDEX IF NOT EXISTS ix_invmov_prod ON inventario_mov(producto_id);
         Poner(conn, "pos.abrir_cajon", "0");
     }
 
-    private static void Poner(Microsoft.Data.Sqlite.SqliteConnection conn, string clave, string valor)
+    private static void Poner(SqliteConnection conn, string clave, string valor)
     {
         using var cmd = conn.CreateCommand();
         // The unique key is the primary key clave. A duplicate is skipped silently instead of
@@ -336,7 +336,7 @@ CREATE INDEX IF NOT EXISTS ix_invmov_prod ON inventario_mov(producto_id);
     /// <summary>
     /// Crea el admin inicial con la clave por defecto 'admin', solo si aún no hay usuarios.
     /// </summary>
-    private static void SembrarAdmin(Microsoft.Data.Sqlite.SqliteConnection conn)
+    private static void SembrarAdmin(SqliteConnection conn)
     {
         using (var chk = conn.CreateCommand())
         {

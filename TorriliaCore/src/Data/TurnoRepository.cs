@@ -39,7 +39,7 @@ public class TurnoRepository
         cmd.Parameters.AddWithValue("$f", (double)fondoInicial);
         // The new id is discarded; the shift is reread so the caller gets the stored values,
         // including the apertura timestamp.
-        _ = (long)cmd.ExecuteScalar()!;
+        cmd.ExecuteScalar();
         // Opening does not check for an already open shift, so the reread returns whichever open
         // one is newest.
         return AbiertoDe(usuarioId)!;

@@ -160,8 +160,8 @@ public class VentaRepository
         {
             Id = rd.GetInt64(0), Folio = rd.GetString(1), Fecha = DateTime.Parse(rd.GetString(2)),
             Total = (decimal)rd.GetDouble(3),
-            EfectivoRecibido = rd.IsDBNull(4) ? null : (decimal?)rd.GetDouble(4),
-            Cambio = rd.IsDBNull(5) ? null : (decimal?)rd.GetDouble(5),
+            EfectivoRecibido = rd.IsDBNull(4) ? null : (decimal)rd.GetDouble(4),
+            Cambio = rd.IsDBNull(5) ? null : (decimal)rd.GetDouble(5),
             UsuarioId = rd.IsDBNull(6) ? null : rd.GetInt64(6),
             TurnoId = rd.IsDBNull(7) ? null : rd.GetInt64(7),
         };
@@ -179,7 +179,7 @@ public class VentaRepository
         while (rd.Read())
             lista.Add(new CarritoItem
             {
-                ProductoId = rd.IsDBNull(0) ? (long?)null : rd.GetInt64(0),
+                ProductoId = rd.IsDBNull(0) ? null : rd.GetInt64(0),
                 Descripcion = rd.GetString(1),
                 Cantidad = (decimal)rd.GetDouble(2),
                 PrecioUnit = (decimal)rd.GetDouble(3),

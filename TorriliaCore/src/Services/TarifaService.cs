@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Torrilia.Core.Data;
+using Torrilia.Core.Models;
 
 namespace Torrilia.Core.Services;
 
@@ -53,7 +54,7 @@ public class TarifaService
     /// Devuelve (montoCliente, montoConvenio). Nunca negativo; el convenio cubre máximo el total.
     /// </summary>
     public (decimal cliente, decimal convenio) RepartirConvenio(
-        decimal total, Torrilia.Core.Models.TipoConvenio tipo, decimal valor)
+        decimal total, TipoConvenio tipo, decimal valor)
     {
         if (total < 0) total = 0;
         if (valor < 0) valor = 0;
@@ -62,10 +63,10 @@ public class TarifaService
         // customer paying the fee: with a total of 80 and a value of 30, the agreement covers 50.
         var bruto = tipo switch
         {
-            Torrilia.Core.Models.TipoConvenio.Horas => valor * TarifaNormalPorHora(),
-            Torrilia.Core.Models.TipoConvenio.Porcentaje => total * (Math.Min(valor, 100m) / 100m),
-            Torrilia.Core.Models.TipoConvenio.Monto => valor,
-            Torrilia.Core.Models.TipoConvenio.TarifaPlana => total - Math.Min(total, valor),
+            TipoConvenio.Horas => valor * TarifaNormalPorHora(),
+            TipoConvenio.Porcentaje => total * (Math.Min(valor, 100m) / 100m),
+            TipoConvenio.Monto => valor,
+            TipoConvenio.TarifaPlana => total - Math.Min(total, valor),
             _ => 0m,
         };
 
