@@ -76,7 +76,7 @@ public class ActivacionForm : Form
             Text = "ACTIVAR",
             Location = new Point(344, y), Size = new Size(180, 36),
             Font = new Font("Segoe UI", 11f, FontStyle.Bold),
-            BackColor = Color.FromArgb(46, 160, 87), ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
+            BackColor = Tema.Ok, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
         };
         bOk.Click += (s, e) => Activar();
         Add(bOk); y += 46;

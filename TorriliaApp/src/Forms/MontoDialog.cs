@@ -55,7 +55,7 @@ public class MontoDialog : Form
             Size = new Size(200, 52),
             Location = new Point(60, 160),
             Font = new Font("Segoe UI", 13F, FontStyle.Bold),
-            BackColor = Color.FromArgb(46, 160, 87),
+            BackColor = Tema.Ok,
             ForeColor = Color.White,
             FlatStyle = FlatStyle.Flat,
         };

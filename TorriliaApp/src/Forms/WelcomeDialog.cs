@@ -39,7 +39,7 @@ public class WelcomeDialog : Form
         // Setting DialogResult closes the dialog with OK when it is shown modally, so no click
         // handler is needed.
         var btn = new Button { Text = "¡Entendido, empezar!", Dock = DockStyle.Bottom, Height = 56, Font = new Font("Segoe UI", 13, FontStyle.Bold),
-            BackColor = Color.FromArgb(46, 160, 87), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, DialogResult = DialogResult.OK };
+            BackColor = Tema.Ok, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, DialogResult = DialogResult.OK };
 
         // Docking is laid out from the last-added control back to the first, so the header and
         // button claim their edges before the Fill label takes the remaining space; adding the
