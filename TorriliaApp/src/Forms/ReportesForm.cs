@@ -152,7 +152,7 @@ public class ReportesForm : Form
         // always matches the last generated report even if the dates were changed afterwards.
         _r = r; _dias = dias;
 
-        var moneda = _ctx.Config.Get("moneda", "MXN")!;
+        var moneda = _ctx.Config.Get("moneda", "MXN");
 
         // Cards are rebuilt from scratch on every run, so optional cards from an earlier range
         // don't linger when their counts drop to zero. The old cards are disposed with their
@@ -203,7 +203,7 @@ public class ReportesForm : Form
         // invalid initial range would skip it.
         if (_r is null) { Msg.Aviso(this, "Primero genera el reporte.", "Torrilia"); return; }
         var r = _r;
-        var moneda = _ctx.Config.Get("moneda", "MXN")!;
+        var moneda = _ctx.Config.Get("moneda", "MXN");
 
         // Money here uses "0.00" without thousands separators, unlike the "N2" on screen, which
         // keeps the values short for the narrow thermal ticket.
