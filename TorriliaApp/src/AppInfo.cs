@@ -9,7 +9,7 @@ public static class AppInfo
 {
     public const string Nombre = "Torrilia";
     public const string Version = "v1.3.0";
-    // Fase "" = producto terminado (etiqueta limpia). Valores: "Alpha" | "Beta"; "" = producto terminado (etiqueta limpia).
+    // Valores: "Alpha" | "Beta"; "" = producto terminado (etiqueta limpia).
     public const string Fase = "";
     public const string Autor = "por Valsarix MX";
     public const string UrlCompra = "https://ventas.example/torrilia";
